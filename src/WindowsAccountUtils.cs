@@ -410,10 +410,10 @@ namespace LimitedUserSetup
                         UserName = obj["Name"].ToString(),
                         Comment = obj["Description"].ToString(),
                         FullName = obj["FullName"].ToString(),
-                        Active = obj["Disabled"].ToString().Contains("FALSE"),
-                        Expires = obj["PasswordExpires"].ToString().Contains("TRUE"),
-                        PasswordIsChangeAble = obj["PasswordChangeable"].ToString().Contains("TRUE"),
-                        PasswordIsRequired = obj["PasswordRequired"].ToString().Contains("TRUE"),
+                        Active = !(bool)obj["Disabled"],
+                        PasswordExpires = (bool)obj["PasswordExpires"],
+                        PasswordIsChangeAble = (bool)obj["PasswordChangeable"],
+                        PasswordIsRequired = (bool)obj["PasswordRequired"],
                         SId = new SecurityIdentifier(obj["SID"].ToString())
                     });
                 }
@@ -525,7 +525,7 @@ namespace LimitedUserSetup
             //login the user to initialize
             Process process = LoginUser(username, password);
 
-            WindowsUserAccounts.WriteCurrentIdentityToLog();
+            WindowsAccountUtils.WriteCurrentIdentityToLog();
 
             //wait for users right initialization
             Logger.TheLogger.WriteLog("Waiting for user login process to exit...");
@@ -589,6 +589,11 @@ namespace LimitedUserSetup
                 Logger.TheLogger.WriteLog(string.Format("Error code from Win32 GetLastError(): {0:x8}", Marshal.GetLastWin32Error()));
             }
             return process;
+        }
+
+        public static void WriteCurrentIdentityToLog()
+        {
+            Logger.TheLogger.WriteLog("Current identity: " + WindowsIdentity.GetCurrent().Name);
         }
 
         private static string EscapeWqlValue(string value)

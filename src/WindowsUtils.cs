@@ -198,7 +198,7 @@ namespace LimitedUserSetup
                 }
             },
             {
-                @"System\CurrentControlSet\Services\LanManServer\Parameters\RequireSecuritySignature",
+                @"System\CurrentControlSet\Services\LanManServer\Parameters",
                 new List<Tuple<string, RegistryValueKind, string>>()
                 {
                     // SMB – Require security signature
