@@ -140,8 +140,9 @@ namespace System.Management
                         "Name", group.Name, "Domain", domain, "SID", group.Sid.Value)).ToList();
                 case "win32_groupuser":
                     return (from grp in GroupPrincipal.s_builtInGroups
+                            let memberSids = grp.MemberSids()
                             from user in UserPrincipal.All()
-                            where grp.MemberSids().Contains(user.Sid.Value)
+                            where memberSids.Contains(user.Sid.Value)
                             select new ManagementObject("Win32_GroupUser",
                                 "GroupComponent", string.Format("Win32_Group.Domain='{0}',SID='{1}'", domain, grp.Sid),
                                 "PartComponent", string.Format("Win32_UserAccount.Domain=\"{0}\",Name=\"{1}\"", domain, user.Name))).ToList();
