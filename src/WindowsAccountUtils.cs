@@ -453,10 +453,12 @@ namespace LimitedUserSetup
             List<string> ret = new List<string>();
             try
             {
-                //Select * FROM Win32_GroupUser WHERE GroupComponent = "Win32_Group.Domain='MACHINE',SID='S-1-5-32-545'"
-                string selectCommand = string.Format("SELECT PartComponent FROM Win32_GroupUser WHERE GroupComponent = \"Win32_Group.Domain='{0}',SID='{1}'\"", Environment.MachineName, SID.Value);
-                // The SID is inserted unescaped. Its S-1-... form contains only digits, letters
-                // and hyphens, so it cannot close the quotes.
+                //Select * FROM Win32_GroupUser WHERE GroupComponent = 'Win32_Group.Domain="MACHINE",Name="Users"'
+                // WMI keys Win32_Group by Domain and Name, not SID, so the group is named by the
+                // name this machine gives the SID. EscapeWqlValue keeps a quote in it from closing
+                // the WQL literal; a group name cannot hold a double quote.
+                string groupName = GroupPrincipal.FindByIdentity(new PrincipalContext(ContextType.Machine), IdentityType.Sid, SID.Value).Name;
+                string selectCommand = string.Format("SELECT PartComponent FROM Win32_GroupUser WHERE GroupComponent = 'Win32_Group.Domain=\"{0}\",Name=\"{1}\"'", Environment.MachineName, EscapeWqlValue(groupName));
                 var searcher = new ManagementObjectSearcher("root\\CIMV2", selectCommand);
 
                 // Only the Name part of PartComponent is kept and the domain is dropped. A member

@@ -144,7 +144,7 @@ namespace System.Management
                             from user in UserPrincipal.All()
                             where memberSids.Contains(user.Sid.Value)
                             select new ManagementObject("Win32_GroupUser",
-                                "GroupComponent", string.Format("Win32_Group.Domain='{0}',SID='{1}'", domain, grp.Sid),
+                                "GroupComponent", string.Format("Win32_Group.Domain=\"{0}\",Name=\"{1}\"", domain, grp.Name),
                                 "PartComponent", string.Format("Win32_UserAccount.Domain=\"{0}\",Name=\"{1}\"", domain, user.Name))).ToList();
                 default:
                     throw new ManagementException("Invalid class: " + className);
