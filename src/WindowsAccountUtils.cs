@@ -211,10 +211,10 @@ namespace LimitedUserSetup
         public static void RenameUser(UserAccountInformation info, string newUserName)
         {
             Logger.TheLogger.WriteLog("Rename user from " + info.UserName + " to " + newUserName);
-            // In C#, "\\\\" is two backslashes, so for domain PC and user bob the query text is
+            // In C#, "\\\\" is two backslashes, so for machine PC and user bob the query text is
             // Caption='PC\\bob', which WQL reads as PC\bob.
             string selectCommand = string.Format("SELECT * FROM Win32_UserAccount WHERE Caption='{0}\\\\{1}' "
-                + "AND LocalAccount='True'", Environment.UserDomainName, EscapeWqlValue(info.UserName));
+                + "AND LocalAccount='True'", Environment.MachineName, EscapeWqlValue(info.UserName));
             try
             {
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", selectCommand);
