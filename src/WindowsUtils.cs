@@ -35,33 +35,37 @@ namespace LimitedUserSetup
         /// </summary>
         public static void SetRegistryValue(object data, string value, string subKeyString, RegistryValueKind valueKind = RegistryValueKind.String, RegistryHive hive = RegistryHive.LocalMachine, RegistryView view = RegistryView.Registry64)
         {
-            RegistryKey hklmHive = RegistryKey.OpenBaseKey(hive, view);
-            RegistryKey subKey = hklmHive.CreateSubKey(subKeyString);
-            if (hklmHive != null)
+            using (RegistryKey hklmHive = RegistryKey.OpenBaseKey(hive, view))
+            using (RegistryKey subKey = hklmHive.CreateSubKey(subKeyString))
             {
-                subKey.SetValue(value, data, valueKind);
+                if (hklmHive != null)
+                {
+                    subKey.SetValue(value, data, valueKind);
 
-                Logger.TheLogger.WriteLog(string.Format("Set data {0} to value {1} in {2}", data, value, subKeyString));
-            }
-            else
-            {
-                throw new Exception("Failed " + string.Format("Set data {0} to value {1} in {2}", data, value, subKeyString));
+                    Logger.TheLogger.WriteLog(string.Format("Set data {0} to value {1} in {2}", data, value, subKeyString));
+                }
+                else
+                {
+                    throw new Exception("Failed " + string.Format("Set data {0} to value {1} in {2}", data, value, subKeyString));
+                }
             }
         }
 
         public static void DeleteRegistryValue(string value, string subKeyString, RegistryHive hive = RegistryHive.LocalMachine, RegistryView view = RegistryView.Registry64)
         {
-            RegistryKey hklmHive = RegistryKey.OpenBaseKey(hive, view);
-            RegistryKey subKey = hklmHive.CreateSubKey(subKeyString);
-            if (hklmHive != null)
+            using (RegistryKey hklmHive = RegistryKey.OpenBaseKey(hive, view))
+            using (RegistryKey subKey = hklmHive.OpenSubKey(subKeyString, true))
             {
-                // A missing value is ignored, so running the setup again does not throw.
-                subKey.DeleteValue(value, throwOnMissingValue: false);
-                Logger.TheLogger.WriteLog(string.Format("Delete value {0} in {1}", value, subKeyString));
-            }
-            else
-            {
-                throw new Exception("Failed " + string.Format("Delete value {0} in {1}", value, subKeyString));
+                if (hklmHive != null)
+                {
+                    // A missing value or key is ignored, so running the setup again does not throw.
+                    subKey?.DeleteValue(value, throwOnMissingValue: false);
+                    Logger.TheLogger.WriteLog(string.Format("Delete value {0} in {1}", value, subKeyString));
+                }
+                else
+                {
+                    throw new Exception("Failed " + string.Format("Delete value {0} in {1}", value, subKeyString));
+                }
             }
         }
 
@@ -143,12 +147,12 @@ namespace LimitedUserSetup
         public static void UpdateRegistryKeysToInstalledVersion()
         {
             // Open the current key
-            RegistryKey localMachineView =
-                        RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using (RegistryKey localMachineView =
+                        RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             using (RegistryKey view = localMachineView.OpenSubKey(
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", true))
+            using (RegistryKey insertKey = view.CreateSubKey("Limited User Setup"))
             {
-                RegistryKey insertKey = view.CreateSubKey("Limited User Setup");
                 insertKey.SetValue("DisplayName", "Limited User Setup");
                 insertKey.SetValue("DisplayVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString(3));
             }
@@ -215,10 +219,12 @@ namespace LimitedUserSetup
             RegistryKey localMachine = Registry.LocalMachine;
             foreach (var pair in m_localMachineRegistrySettings)
             {
-                RegistryKey key = localMachine.CreateSubKey(pair.Key);
-                foreach (var subPair in pair.Value)
+                using (RegistryKey key = localMachine.CreateSubKey(pair.Key))
                 {
-                    key.SetValue(subPair.Item1, subPair.Item3, subPair.Item2);
+                    foreach (var subPair in pair.Value)
+                    {
+                        key.SetValue(subPair.Item1, subPair.Item3, subPair.Item2);
+                    }
                 }
             }
         }
