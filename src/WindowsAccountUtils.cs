@@ -493,21 +493,23 @@ namespace LimitedUserSetup
                 // only while that user's hive is loaded there, for example by a login with
                 // LoadUserProfile. CreateSubKey opens the key if it already exists, so rerunning
                 // overwrites the values.
-                RegistryKey HKU = Registry.Users.CreateSubKey(user.Sid.ToString() + "\\" + restriction.Key);
-                foreach (var setting in restriction.Value)
+                using (RegistryKey HKU = Registry.Users.CreateSubKey(user.Sid.ToString() + "\\" + restriction.Key))
                 {
-                    try
+                    foreach (var setting in restriction.Value)
                     {
-                        // For DWord kinds, SetValue parses the string as a decimal Int32 with the
-                        // invariant culture, so "00000004" writes 4 and "255" writes 255. The
-                        // leading zeros do not mean hex: "00000010" would write 10, not 16. A
-                        // string that does not parse throws, and only that value is logged and
-                        // skipped.
-                        HKU.SetValue(setting.Item1, setting.Item3, setting.Item2);
-                    }
-                    catch (Exception)
-                    {
-                        Logger.TheLogger.WriteLog("WARNING Set registry value failed: Key:" + setting.Item1.ToString() + " Value: " + setting.Item3.ToString());
+                        try
+                        {
+                            // For DWord kinds, SetValue parses the string as a decimal Int32 with the
+                            // invariant culture, so "00000004" writes 4 and "255" writes 255. The
+                            // leading zeros do not mean hex: "00000010" would write 10, not 16. A
+                            // string that does not parse throws, and only that value is logged and
+                            // skipped.
+                            HKU.SetValue(setting.Item1, setting.Item3, setting.Item2);
+                        }
+                        catch (Exception)
+                        {
+                            Logger.TheLogger.WriteLog("WARNING Set registry value failed: Key:" + setting.Item1.ToString() + " Value: " + setting.Item3.ToString());
+                        }
                     }
                 }
             }
