@@ -591,6 +591,7 @@ namespace LimitedUserSetup
                 Logger.TheLogger.WriteLog(@"limited login error: " + e.Message);
                 // Logged as eight hex digits, so error 5 appears as 00000005.
                 Logger.TheLogger.WriteLog(string.Format("Error code from Win32 GetLastError(): {0:x8}", Marshal.GetLastWin32Error()));
+                throw;
             }
             return process;
         }
