@@ -543,6 +543,14 @@ namespace LimitedUserSetup
                 break;
             }
 
+            // The shell was needed only for the login, so it does not stay running under the
+            // new account.
+            if (!process.HasExited)
+            {
+                process.Kill();
+            }
+            process.Dispose();
+
             // The profile folder is the actual success test. Its absence after the login attempt
             // throws, whatever the process did.
             if (!Directory.Exists("C:\\Users\\" + username))
