@@ -35,10 +35,10 @@ namespace LimitedUserSetup
         /// </summary>
         public static void SetRegistryValue(object data, string value, string subKeyString, RegistryValueKind valueKind = RegistryValueKind.String, RegistryHive hive = RegistryHive.LocalMachine, RegistryView view = RegistryView.Registry64)
         {
-            using (RegistryKey hklmHive = RegistryKey.OpenBaseKey(hive, view))
-            using (RegistryKey subKey = hklmHive.CreateSubKey(subKeyString))
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view))
+            using (RegistryKey subKey = baseKey.CreateSubKey(subKeyString))
             {
-                if (hklmHive != null)
+                if (baseKey != null)
                 {
                     subKey.SetValue(value, data, valueKind);
 
@@ -53,10 +53,10 @@ namespace LimitedUserSetup
 
         public static void DeleteRegistryValue(string value, string subKeyString, RegistryHive hive = RegistryHive.LocalMachine, RegistryView view = RegistryView.Registry64)
         {
-            using (RegistryKey hklmHive = RegistryKey.OpenBaseKey(hive, view))
-            using (RegistryKey subKey = hklmHive.OpenSubKey(subKeyString, true))
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view))
+            using (RegistryKey subKey = baseKey.OpenSubKey(subKeyString, true))
             {
-                if (hklmHive != null)
+                if (baseKey != null)
                 {
                     // A missing value or key is ignored, so running the setup again does not throw.
                     subKey?.DeleteValue(value, throwOnMissingValue: false);
@@ -149,9 +149,9 @@ namespace LimitedUserSetup
             // Open the current key
             using (RegistryKey localMachineView =
                         RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey view = localMachineView.OpenSubKey(
+            using (RegistryKey uninstallKey = localMachineView.OpenSubKey(
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", true))
-            using (RegistryKey insertKey = view.CreateSubKey("Limited User Setup"))
+            using (RegistryKey insertKey = uninstallKey.CreateSubKey("Limited User Setup"))
             {
                 insertKey.SetValue("DisplayName", "Limited User Setup");
                 insertKey.SetValue("DisplayVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString(3));
@@ -221,9 +221,9 @@ namespace LimitedUserSetup
             {
                 using (RegistryKey key = localMachine.CreateSubKey(pair.Key))
                 {
-                    foreach (var subPair in pair.Value)
+                    foreach (var setting in pair.Value)
                     {
-                        key.SetValue(subPair.Item1, subPair.Item3, subPair.Item2);
+                        key.SetValue(setting.Item1, setting.Item3, setting.Item2);
                     }
                 }
             }
