@@ -313,12 +313,12 @@ namespace LimitedUserSetup
 
             Logger.TheLogger.WriteLog("Start Configure user group for " + info.UserName);
 
-            PrincipalContext pc2 = new PrincipalContext(ContextType.Machine);
-            UserPrincipal user = UserPrincipal.FindByIdentity(pc2, IdentityType.Name, info.UserName);
+            PrincipalContext pc = new PrincipalContext(ContextType.Machine);
+            UserPrincipal user = UserPrincipal.FindByIdentity(pc, IdentityType.Name, info.UserName);
 
             // The group is found by SID, and net.exe then gets group.Name, the name this machine
             // uses for that SID.
-            var group = GroupPrincipal.FindByIdentity(pc2, IdentityType.Sid, localeUserGroupSId.Value);
+            var group = GroupPrincipal.FindByIdentity(pc, IdentityType.Sid, localeUserGroupSId.Value);
             Logger.TheLogger.WriteLog("Found group: " + group?.Name);
             // If either lookup fails, no command runs, and the log says the user was not found
             // even when the group was the one missing.
@@ -493,7 +493,7 @@ namespace LimitedUserSetup
                 // only while that user's hive is loaded there, for example by a login with
                 // LoadUserProfile. CreateSubKey opens the key if it already exists, so rerunning
                 // overwrites the values.
-                using (RegistryKey HKU = Registry.Users.CreateSubKey(user.Sid.ToString() + "\\" + restriction.Key))
+                using (RegistryKey userKey = Registry.Users.CreateSubKey(user.Sid.ToString() + "\\" + restriction.Key))
                 {
                     foreach (var setting in restriction.Value)
                     {
@@ -504,7 +504,7 @@ namespace LimitedUserSetup
                             // leading zeros do not mean hex: "00000010" would write 10, not 16. A
                             // string that does not parse throws, and only that value is logged and
                             // skipped.
-                            HKU.SetValue(setting.Item1, setting.Item3, setting.Item2);
+                            userKey.SetValue(setting.Item1, setting.Item3, setting.Item2);
                         }
                         catch (Exception)
                         {
