@@ -570,8 +570,7 @@ namespace LimitedUserSetup
                 ss.AppendChar(c);
             }
 
-            Process process = new Process();
-
+            Process process;
 
             // UseShellExecute must be false for UserName, Password and RedirectStandardError to be
             // used. LoadUserProfile makes Windows load the account's profile, and on a first login
