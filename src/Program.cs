@@ -57,7 +57,7 @@ namespace LimitedUserSetup
                         info.Password = args[2];
                         info.Active = true;
                         info.PasswordIsRequired = true;
-                        info.UserGroups.Add(new SecurityIdentifier("S-1-5-32-545"));
+                        info.UserGroups.Add(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null));
                         WindowsAccountUtils.AddUserOrConfigUser(info);
                         WindowsUtils.AllowInteractiveLogon(info.UserName);
                         WindowsAccountUtils.InitUserAndCheckIt(info.UserName, info.Password);
